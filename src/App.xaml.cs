@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Lycoris.Launcher;
+
+public partial class App : Application
+{
+}
