@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Net.Http;
 using System.Windows;
 using Octokit;
 
@@ -69,7 +70,7 @@ public partial class MainWindow : Window
             var downloadFile = Path.Join(downloadDirectory, latestRelease.TagName + ".zip");
     
             await using var response = await _httpClient.GetStreamAsync(downloadUrl);
-            await using (var fileStream = new FileStream(downloadFile, FileMode.Create))
+            await using (var fileStream = new FileStream(downloadFile, System.IO.FileMode.Create))
             {
                 var buffer = new byte[8192];
                 var totalBytes = asset.Size;
