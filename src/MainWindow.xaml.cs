@@ -37,7 +37,7 @@ public partial class MainWindow : Window
             var latestRelease = (await _github.Repository.Release.GetAll(Owner, Repo))[0];
             var latestVersion = latestRelease.TagName;
             
-            if (Version.Parse(latestVersion[1..^0]) <= currentVersion)
+            if (Version.Parse(latestVersion[1..]) <= currentVersion)
             {
                 StatusText.Text = "No new releases found";
                 return;
