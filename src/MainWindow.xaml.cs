@@ -91,8 +91,6 @@ public partial class MainWindow : Window
                 
                 response.Close();
                 fileStream.Close();
-                await fileStream.DisposeAsync();
-                await response.DisposeAsync();
                 
                 StatusText.Text = "Extracting files (0%)";
                 UpdateProgress.Value = 0;
