@@ -115,14 +115,7 @@ public partial class MainWindow : Window
 
                         if (!string.IsNullOrEmpty(entry.Name) && !entry.Name.Contains("Lycoris-Launcher"))
                         {
-                            try
-                            {
-                                entry.ExtractToFile(filePath, true);
-                            }
-                            catch (Exception)
-                            {
-                                
-                            }
+                            entry.ExtractToFile(filePath, true);
                         }
 
                         processedEntries++;
